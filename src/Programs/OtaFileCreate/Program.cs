@@ -131,7 +131,7 @@ namespace OtaFileCreate
             }
 
             // Put it next to the app binary.
-            int lastSlash = appPath.LastIndexOf('\\');
+            int lastSlash = appPath.LastIndexOfAny(new char[] { '\\', '/' });
             if(lastSlash >= 0)
             {
                 otaFileName = appPath.Substring(0, lastSlash + 1);
