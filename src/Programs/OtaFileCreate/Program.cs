@@ -198,8 +198,8 @@ namespace OtaFileCreate
                 {
                     amountToRead = (uint)data.Length;
                 }
-                uint amountRead2 = app.Read(amountToRead, data);
-                crc.AddValues(data, amountRead2);
+                uint amountJustRead = app.Read(amountToRead, data);
+                crc.AddValues(data, amountJustRead);
                 amountRead += (uint)data.Length;
             }
 
@@ -232,8 +232,8 @@ namespace OtaFileCreate
                 {
                     amountToRead = (uint)data.Length;
                 }
-                uint amountRead2 = app.Read(amountToRead, data);
-                otaFile.Write(data, 0, (int)amountRead2);
+                uint amountJustRead = app.Read(amountToRead, data);
+                otaFile.Write(data, 0, (int)amountJustRead);
                 amountRead += (uint)data.Length;
             }
 
