@@ -34,9 +34,9 @@ namespace OtaFileCreate
             data[6]  = (byte)(SizeInBytes >> 16);
             data[7]  = (byte)(SizeInBytes >> 24);
             data[8]  = (byte)(Type);
-            data[9]  = (byte)(Version[0]);
-            data[10] = (byte)(Version[1]);
-            data[11] = (byte)(Version[2]);
+            data[9]  = Version[0];
+            data[10] = Version[1];
+            data[11] = Version[2];
             data[12] = (byte)(CRC32);
             data[13] = (byte)(CRC32 >> 8);
             data[14] = (byte)(CRC32 >> 16);

@@ -122,7 +122,7 @@ namespace OtaFileCreate
             uint amountCopied = 0;
             if (BinaryFile != null)
             {
-                BinaryFile.Seek((long)LastAddress, SeekOrigin.Begin);
+                BinaryFile.Seek(LastAddress, SeekOrigin.Begin);
                 amountCopied = (uint)BinaryFile.Read(data, 0, (int)byteCount);
                 LastAddress += amountCopied;
                 return amountCopied;

@@ -67,7 +67,7 @@ namespace OtaFileCreate
                 type = LineType.LINE_TYPE_BAD;
                 return false;
             }
-            checksum += (byte)(int)type;
+            checksum += (byte)type;
             i += 2;
 
             for (byte j = 0; j < length && isProblem == false; j++)

@@ -193,7 +193,7 @@ namespace OtaFileCreate
             uint amountRead = 0;
             while(amountRead < app.Length)
             {
-                uint amountToRead = (uint)(app.Length - amountRead);
+                uint amountToRead = app.Length - amountRead;
                 if (amountToRead > data.Length)
                 {
                     amountToRead = (uint)data.Length;
@@ -227,7 +227,7 @@ namespace OtaFileCreate
             amountRead = 0;
             while (amountRead < app.Length)
             {
-                uint amountToRead = (uint)(app.Length - amountRead);
+                uint amountToRead = app.Length - amountRead;
                 if (amountToRead > data.Length)
                 {
                     amountToRead = (uint)data.Length;
